@@ -124,7 +124,7 @@ public static partial class StationeryPainter
         // line.
         var edge = EdgeMm / 25.4 * 72;
         var lineHeight = fontSize * 1.4;
-        var top = def.Placement == StationeryPlacement.Top ? edge : height - edge - lineHeight;
+        var top = def.Placement == StationeryPlacement.Header ? edge : height - edge - lineHeight;
         var area = new XRect(edge, top, Math.Max(1, width - 2 * edge), lineHeight);
         // Each alignment group is drawn into the same band, so left, center and right texts share
         // one line and can overlap.
@@ -189,6 +189,26 @@ public static partial class StationeryPainter
         gfx.RotateAtTransform(-def.Angle, new XPoint(width / 2, height / 2));
         gfx.DrawString(text, font, brush, new XRect(0, 0, width, height), XStringFormats.Center);
         gfx.Restore(state);
+    }
+
+    /// <summary>
+    /// 定義のフォント（カタログにある FontFamily、なければメモ用フォント。太字・斜体）。
+    /// フォントが得られなければ null。
+    /// </summary>
+    internal static XFont? FontOf(StationeryDefinition def, double size)
+    {
+        // PDFsharp finds no fonts on its own outside Windows, so the memo resolver goes in first.
+        MemoFont.EnsureRegistered();
+        var family = def.FontFamily is { Length: > 0 } name && FontCatalog.Contains(name) ? name : MemoFont.FamilyName;
+        var style = (def.Bold ? XFontStyleEx.Bold : XFontStyleEx.Regular) | (def.Italic ? XFontStyleEx.Italic : XFontStyleEx.Regular);
+        try
+        {
+            return new XFont(family, size, style);
+        }
+        catch (InvalidOperationException)
+        {
+            return null;
+        }
     }
 
     private static readonly System.Globalization.CultureInfo Japanese =

@@ -16,9 +16,9 @@ public sealed partial class StationeryDialogViewModel : ObservableObject
     public IReadOnlyList<Choice<StationerySheets>> SheetOptions { get; } =
     [
         new(StationerySheets.All, "各シート"),
-        new(StationerySheets.FirstOnly, "最初のシート"),
-        new(StationerySheets.OddOnly, "奇数シート"),
-        new(StationerySheets.EvenOnly, "偶数シート"),
+        new(StationerySheets.First, "最初のシート"),
+        new(StationerySheets.Odd, "奇数シート"),
+        new(StationerySheets.Even, "偶数シート"),
     ];
 
     public StationeryDialogViewModel(IEnumerable<StationeryDefinition> list, string? selectedName)

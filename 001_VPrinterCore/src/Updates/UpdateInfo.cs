@@ -9,7 +9,7 @@ namespace VPrinter.Core.Updates
         string Sha256,
         string? Notes,
         DateOnly? ReleaseDate,
-        Uri InfoUri)
+        Uri? InfoUri)
     {
         public string FileName
         {
