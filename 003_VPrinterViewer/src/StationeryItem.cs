@@ -140,7 +140,7 @@ public sealed partial class StationeryItem : ObservableObject
         Name = d.Name;
         Placement = d.Placement;
         Text = d.Text;
-        FontFamily = d.FontFamily;
+        FontFamily = d.FontFamily is "" ? null : d.FontFamily;
         FontSize = d.FontSize;
         Bold = d.Bold;
         Italic = d.Italic;
@@ -161,7 +161,7 @@ public sealed partial class StationeryItem : ObservableObject
         BuiltIn = BuiltIn,
         Placement = Placement,
         Text = Text ?? "",
-        FontFamily = FontFamily,
+        FontFamily = FontFamily ?? "",
         FontSize = FontSize,
         Bold = Bold,
         Italic = Italic,
