@@ -82,17 +82,17 @@ public sealed class JobStore(string root) : IDisposable
     {
         if (_watcher is not null) return;
         System.IO.Directory.CreateDirectory(Root);
-        _watcher = new FileSystemWatcher(Root, PdfName) { IncludeSubdirectories = true };
-        _watcher.Created += OnPdf;
-        _watcher.Renamed += OnPdf;
+        _watcher = new FileSystemWatcher(Root) { IncludeSubdirectories = true };
+        _watcher.Created += OnCreated;
+        _watcher.Renamed += OnCreated;
         _watcher.EnableRaisingEvents = true;
     }
 
-    private void OnPdf(object sender, FileSystemEventArgs e)
+    private void OnCreated(object sender, FileSystemEventArgs e)
     {
-        // Only <root>/<id>/job.pdf completes a job; the PDF is the last file the service places.
-        if (Path.GetFileName(e.FullPath) != PdfName) return;
-        var dir = Path.GetDirectoryName(e.FullPath);
+        // A job is complete once <root>/<id>/job.pdf is in place: either the PDF itself appears, or a
+        // job folder appears that already holds it (moved in whole, or written before it was watched).
+        var dir = Path.GetFileName(e.FullPath) == PdfName ? Path.GetDirectoryName(e.FullPath) : e.FullPath;
         if (dir is null || Path.GetDirectoryName(dir) != Path.GetFullPath(Root).TrimEnd(Path.DirectorySeparatorChar)) return;
         if (Find(Path.GetFileName(dir)) is { } job) JobArrived?.Invoke(this, job);
     }
