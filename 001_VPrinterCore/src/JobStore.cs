@@ -36,6 +36,9 @@ public sealed class JobStore(string root) : IDisposable
 
     private FileSystemWatcher? _watcher;
 
+    /// <summary>監視の通知と比べる、末尾の区切りのない絶対パス。</summary>
+    private readonly string _fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
+
     public string Root { get; } = root;
 
     /// <summary>新しいジョブの PDF が置かれた（監視スレッドから呼ばれる）。</summary>
@@ -93,7 +96,7 @@ public sealed class JobStore(string root) : IDisposable
         // A job is complete once <root>/<id>/job.pdf is in place: either the PDF itself appears, or a
         // job folder appears that already holds it (moved in whole, or written before it was watched).
         var dir = Path.GetFileName(e.FullPath) == PdfName ? Path.GetDirectoryName(e.FullPath) : e.FullPath;
-        if (dir is null || Path.GetDirectoryName(dir) != Path.GetFullPath(Root).TrimEnd(Path.DirectorySeparatorChar)) return;
+        if (dir is null || Path.GetDirectoryName(dir) != _fullRoot) return;
         if (Find(Path.GetFileName(dir)) is { } job) JobArrived?.Invoke(this, job);
     }
 

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.IO;
 using System.Windows;
 using System.Windows.Interop;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -66,9 +65,7 @@ public sealed partial class MainViewModel
         if (Job is not { } job || Printer is not { } printer) return;
         try
         {
-            using var output = new MemoryStream();
-            PdfComposer.Compose(job.PdfPath, Edits(memos: true), output, job.Info.DisplayName, ResolveJobPdf);
-            using (var pdf = PdfRenderer.Open(output.ToArray()))
+            using (var pdf = ComposeInMemory(job, Edits(memos: true), job.Info.DisplayName))
             {
                 short duplex = Duplex.Value switch { "LongEdge" => 2, "ShortEdge" => 3, _ => 1 };
                 PrinterDevice.Print(printer, Settings.GetDevMode(printer), duplex, job.Info.DisplayName, pdf);

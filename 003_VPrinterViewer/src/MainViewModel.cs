@@ -27,6 +27,9 @@ public sealed partial class MainViewModel : ObservableObject
         nameof(Lighten), nameof(HideImages), nameof(Bypass), nameof(Duplex),
     ];
 
+    /// <summary>設定欄の初期値。</summary>
+    private static readonly NupSettings DefaultNup = new();
+
     private readonly JobStore _store;
     private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
     private List<Annotation> _annotations = [];
@@ -62,14 +65,14 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private string _status = "";
 
     // ---- 出力の設定（EditList へ） ----
-    [ObservableProperty] private int _pagesPerSheet = 1;
+    [ObservableProperty] private int _pagesPerSheet = DefaultNup.PagesPerSheet;
     [ObservableProperty] private bool _booklet;
     [ObservableProperty] private bool _drawBorders;
-    [ObservableProperty] private PaperSize _paper = PaperSize.A4;
+    [ObservableProperty] private PaperSize _paper = DefaultNup.Paper;
     [ObservableProperty] private Choice<SheetOrientation> _orientation = OrientationOptions[0];
-    [ObservableProperty] private double _marginMm = 10;
+    [ObservableProperty] private double _marginMm = DefaultNup.MarginMm;
     [ObservableProperty] private Choice<BindingEdge?> _binding = BindingOptions[0];
-    [ObservableProperty] private double _bindingMm = 10;
+    [ObservableProperty] private double _bindingMm = DefaultNup.BindingMm;
     [ObservableProperty] private Choice<StationeryDefinition?>? _stationery;
     [ObservableProperty] private IReadOnlyList<Choice<StationeryDefinition?>> _stationeryChoices;
     [ObservableProperty] private bool _grayscale;
@@ -123,6 +126,14 @@ public sealed partial class MainViewModel : ObservableObject
 
     private string? ResolveJobPdf(string id) => _store.Find(id)?.PdfPath;
 
+    /// <summary>ジョブを編集内容でメモリー上に合成し、PDFium で開く。</summary>
+    private PdfRenderer ComposeInMemory(JobFolder job, EditList edits, string? title = null)
+    {
+        using var output = new MemoryStream();
+        PdfComposer.Compose(job.PdfPath, edits, output, title, ResolveJobPdf);
+        return PdfRenderer.Open(output.ToArray());
+    }
+
     /// <summary>指定のジョブ、なければ最新の未印刷ジョブを開き、新着の監視を始める。</summary>
     public void Initialize(string? jobId)
     {
@@ -159,12 +170,7 @@ public sealed partial class MainViewModel : ObservableObject
         PdfRenderer renderer;
         try
         {
-            renderer = await Task.Run(() =>
-            {
-                using var output = new MemoryStream();
-                PdfComposer.Compose(job.PdfPath, edits, output, null, ResolveJobPdf);
-                return PdfRenderer.Open(output.ToArray());
-            });
+            renderer = await Task.Run(() => ComposeInMemory(job, edits));
         }
         catch (Exception ex)
         {

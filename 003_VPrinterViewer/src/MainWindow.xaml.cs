@@ -60,7 +60,7 @@ public partial class MainWindow : Window
     private static AnnotationViewModel? MemoAt(MouseEventArgs e) =>
         (e.OriginalSource as FrameworkElement)?.DataContext as AnnotationViewModel;
 
-    private void Select(SheetViewModel? sheet, AnnotationViewModel? memo)
+    private void Select(AnnotationViewModel? memo)
     {
         foreach (var s in Vm.Sheets)
             foreach (var a in s.Annotations)
@@ -90,11 +90,11 @@ public partial class MainWindow : Window
         }
         else
         {
-            Select(sheet, null);
+            Select(null);
             return;
         }
         _target = memo;
-        Select(sheet, memo);
+        Select(memo);
         surface.CaptureMouse();
         e.Handled = true;
     }

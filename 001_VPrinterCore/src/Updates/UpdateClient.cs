@@ -33,18 +33,19 @@ public sealed class UpdateClient(HttpClient http)
         {
             throw new UpdateException("更新情報を取得できません: " + ex.Message, ex);
         }
-        if (manifest is null || !Version.TryParse(manifest.Version?.Trim(), out var version))
+        if (manifest is null || !Version.TryParse(manifest.Version?.Trim(), out var parsed))
             throw new UpdateException("更新情報のバージョンが不正です。");
         if (!Uri.TryCreate(manifest.Url?.Trim(), UriKind.Absolute, out var msi) || !UpdateUrls.IsAllowed(msi))
             throw new UpdateException("更新ファイルのアドレスが不正です。");
         var sha = manifest.Sha256?.Trim() ?? "";
         if (sha.Length != 64 || !sha.All(Uri.IsHexDigit))
             throw new UpdateException("更新ファイルの SHA-256 が不正です。");
-        if (UpdateVersion.Normalize(version) <= UpdateVersion.Normalize(current))
+        var version = UpdateVersion.Normalize(parsed);
+        if (version <= UpdateVersion.Normalize(current))
             return null;
         var info = Uri.TryCreate(manifest.InfoUrl?.Trim(), UriKind.Absolute, out var i) && UpdateUrls.IsAllowed(i) ? i : null;
         DateOnly? date = DateOnly.TryParse(manifest.ReleaseDate, CultureInfo.InvariantCulture, out var d) ? d : null;
-        return new UpdateInfo(UpdateVersion.Normalize(version), msi, sha, manifest.Notes, date, info);
+        return new UpdateInfo(version, msi, sha, manifest.Notes, date, info);
     }
 
     /// <summary>
