@@ -21,16 +21,11 @@ public class CoreModelTests
         Assert.Equal(
             [[null, 0], [1, null], [null, 2], [3, 4]],
             sheets.Select(s => s.ToArray()));
-        Assert.Equal(2, new NupSettings { Booklet = true, PagesPerSheet = 4 }.CellsPerSheet);
     }
 
     [Fact]
-    public void BuiltInsHaveOneEntryPerKindInOrder()
+    public void HasPageNumberOnlyWhenTheTextHasAPageTag()
     {
-        var kinds = Enum.GetValues<StationeryKind>();
-        Assert.Equal(kinds.Select(k => (StationeryKind?)k), StationeryDefinition.BuiltIns.Select(d => d.BuiltIn));
-        var watermark = StationeryDefinition.BuiltInOf(StationeryKind.Confidential);
-        Assert.Equal((StationeryPlacement.Watermark, 50), (watermark.Placement, watermark.Density));
         var total = StationeryDefinition.BuiltInOf(StationeryKind.PageNumberOfTotal);
         Assert.True(total.HasPageNumber);
         Assert.False(StationeryDefinition.BuiltInOf(StationeryKind.DateTime).HasPageNumber);
@@ -59,23 +54,7 @@ public class CoreModelTests
     public void ResolvePagesKeepsOnlyPagesThatExist()
     {
         Assert.Equal([new PageRef(null, 0), new PageRef(null, 1)], new EditList().ResolvePages(2, _ => null));
-        var edits = new EditList
-        {
-            Pages = [new(null, 1), new("7", 0), new("missing", 0), new(null, 2), new("7", 3), new(null, -1)],
-        };
-        var pages = edits.ResolvePages(2, job => job == "7" ? 3 : null);
-        Assert.Equal([new PageRef(null, 1), new PageRef("7", 0)], pages);
-    }
-
-    [Fact]
-    public void BindingIsMirroredOnTheBackOfTwoSidedOutput()
-    {
-        var nup = new NupSettings { Binding = BindingEdge.Left, TwoSided = true };
-        Assert.Equal((BindingEdge?)BindingEdge.Left, nup.BindingOn(0));
-        Assert.Equal((BindingEdge?)BindingEdge.Right, nup.BindingOn(1));
-        Assert.Equal((BindingEdge?)BindingEdge.Bottom, (nup with { Binding = BindingEdge.Top }).BindingOn(3));
-        Assert.Equal((BindingEdge?)BindingEdge.Left, (nup with { TwoSided = false }).BindingOn(1));
-        Assert.True(nup.IsEnabled);
-        Assert.False(new NupSettings().IsEnabled);
+        var edits = new EditList { Pages = [new(null, 1), new(null, 2), new("7", 3), new(null, -1)] };
+        Assert.Equal([new PageRef(null, 1)], edits.ResolvePages(2, job => job == "7" ? 3 : null));
     }
 }

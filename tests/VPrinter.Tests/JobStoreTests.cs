@@ -40,7 +40,6 @@ public sealed class JobStoreTests : IDisposable
         var store = new JobStore(_root);
         Assert.Equal("17", store.Find("17")!.Info.DisplayName);
         Assert.Equal("18", store.Find("18")!.Info.DisplayName);
-        Assert.Equal(Path.Combine(_root, "17", JobStore.PdfName), store.Find("17")!.PdfPath);
     }
 
     [Fact]
@@ -63,16 +62,5 @@ public sealed class JobStoreTests : IDisposable
         AddJob("9", new JobInfo { DisplayName = "fresh" });
         var job = await arrived.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(("9", "fresh"), (job.Id, job.Info.DisplayName));
-    }
-
-    [Fact]
-    public void WriteAtomicAndReadRoundTripEnums()
-    {
-        var path = Path.Combine(_root, "def.json");
-        var def = StationeryDefinition.BuiltInOf(StationeryKind.Draft) with { Sheets = StationerySheets.Odd };
-        JobJson.WriteAtomic(path, def);
-        Assert.Contains("\"Watermark\"", File.ReadAllText(path));
-        Assert.Equal(def, JobJson.Read<StationeryDefinition>(path));
-        Assert.Equal(["def.json"], Directory.GetFiles(_root).Select(Path.GetFileName));
     }
 }

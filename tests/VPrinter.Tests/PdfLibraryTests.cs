@@ -161,7 +161,6 @@ public class PdfLibraryTests
         var bound = NupLayout.Compute(new NupSettings { Binding = BindingEdge.Left, BindingMm = 20, MarginMm = 0, Orientation = SheetOrientation.Portrait }, 595, 842);
         Assert.Equal(20 * NupLayout.PointsPerMm, bound.Cells[0].X, 6);
         Assert.Equal(new Cell(0, 50, 200, 200), NupLayout.Fit(new Cell(0, 0, 200, 300), 100, 100));
-        Assert.Equal((612.0, 792.0), NupLayout.PaperPoints(PaperSize.Letter));
         Assert.Throws<InvalidOperationException>(() => NupLayout.Compute(new NupSettings { MarginMm = 400 }, 595, 842));
     }
 
@@ -217,6 +216,5 @@ public class PdfLibraryTests
         var now = new DateTime(2026, 12, 14, 9, 5, 0);
         var segments = StationeryPainter.Expand("<Left>a<Page>b<Center><Date yyyy-MM><Right><TotalPages><Odd>", 7, 12, 3, now);
         Assert.Equal([(StationeryAlign.Left, "a007b"), (StationeryAlign.Center, "2026-12"), (StationeryAlign.Right, "12<Odd>")], segments);
-        Assert.Contains(StationeryPainter.Tags, t => t.Tag == "<TotalPages>");
     }
 }

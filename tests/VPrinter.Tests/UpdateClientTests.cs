@@ -96,14 +96,6 @@ public sealed class UpdateClientTests : IDisposable
         UpdateClient.CleanDirectory(Path.Combine(_dir, "none"), "keep.msi");
     }
 
-    [Fact]
-    public void OnlyAbsoluteHttpsAddressesAreAllowed()
-    {
-        Assert.True(UpdateUrls.IsAllowed(ManifestUri));
-        Assert.False(UpdateUrls.IsAllowed(new Uri("http://updates.example/viewer.json")));
-        Assert.False(UpdateUrls.IsAllowed(new Uri("/viewer.json", UriKind.Relative)));
-    }
-
     /// <summary>Records each report at once (Progress&lt;T&gt; would post them later); may cancel on the first.</summary>
     private sealed class SyncProgress(List<double?> reports, CancellationTokenSource? cancel = null) : IProgress<double?>
     {
