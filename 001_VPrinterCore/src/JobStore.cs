@@ -85,7 +85,7 @@ public sealed class JobStore(string root) : IDisposable
     {
         if (_watcher is not null) return;
         System.IO.Directory.CreateDirectory(Root);
-        _watcher = new FileSystemWatcher(Root) { IncludeSubdirectories = true };
+        _watcher = new FileSystemWatcher(_fullRoot) { IncludeSubdirectories = true };
         _watcher.Created += OnCreated;
         _watcher.Renamed += OnCreated;
         _watcher.EnableRaisingEvents = true;

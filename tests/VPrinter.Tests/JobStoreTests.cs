@@ -55,7 +55,7 @@ public sealed class JobStoreTests : IDisposable
     [Fact]
     public async Task ANewJobIsNoticedWhenItsPdfArrives()
     {
-        using var store = new JobStore(_root);
+        using var store = new JobStore(Path.GetRelativePath(Environment.CurrentDirectory, _root));
         var arrived = new TaskCompletionSource<JobFolder>(TaskCreationOptions.RunContinuationsAsynchronously);
         store.JobArrived += (_, job) => arrived.TrySetResult(job);
         store.StartWatching();
