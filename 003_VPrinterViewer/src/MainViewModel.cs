@@ -200,7 +200,6 @@ public sealed partial class MainViewModel : ObservableObject
         }
         foreach (var sheet in Sheets.ToArray())
         {
-            sheet.PendingLongSide = RenderLongSide;
             try
             {
                 var page = await Task.Run(() => renderer.Render(sheet.Index, RenderLongSide, RenderLongSide));
@@ -211,8 +210,6 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 return;   // a newer preview took over
             }
-            sheet.RenderedLongSide = sheet.PendingLongSide;
-            sheet.IsRealized = true;
         }
     }
 

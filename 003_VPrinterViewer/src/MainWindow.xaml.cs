@@ -52,7 +52,11 @@ public partial class MainWindow : Window
     private void JobList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (e.AddedItems.Count == 1 && e.AddedItems[0] is JobItemViewModel item && item.Job != Vm.Job)
+        {
+            // The other list lets its job go, so that a click on it there opens it again.
+            (sender == UnprintedList ? PrintedList : UnprintedList).SelectedItem = null;
             Vm.Open(item.Job);
+        }
     }
 
     // ---- メモ ----

@@ -9,10 +9,11 @@ namespace VPrinter.Viewer;
 public static partial class PrinterDevice
 {
     private const int DM_OUT_BUFFER = 2, DM_IN_PROMPT = 4, DM_IN_BUFFER = 8, IDOK = 1;
-    private const int DM_DUPLEX = 0x1000;
+    private const int DM_ORIENTATION = 1, DM_DUPLEX = 0x1000, DMORIENT_PORTRAIT = 1, DMORIENT_LANDSCAPE = 2;
     private const int HORZRES = 8, VERTRES = 10;
-    // DEVMODEW: dmFields follows the 64-byte device name and four 16-bit fields; dmDuplex sits at 94.
-    private const int FieldsOffset = 72, DuplexOffset = 94;
+    // DEVMODEW: dmFields follows the 64-byte device name and four 16-bit fields; dmOrientation
+    // follows it at 76 and dmDuplex sits at 94.
+    private const int FieldsOffset = 72, OrientationOffset = 76, DuplexOffset = 94;
 
     /// <summary>インストール済みのプリンター名。</summary>
     public static IReadOnlyList<string> Installed()
@@ -48,11 +49,15 @@ public static partial class PrinterDevice
     /// <summary>
     /// 各ページを印刷可能域に収まる倍率で <see cref="PdfRenderer.RenderToDevice"/> により印刷する。
     /// <paramref name="duplex"/> は DEVMODE の dmDuplex（1 片面、2 長辺とじ、3 短辺とじ）。
+    /// 用紙の向きは最初のシートの形（横長なら横向き）に合わせる。
     /// </summary>
     public static void Print(string printer, byte[]? devMode, short duplex, string title, PdfRenderer pdf)
     {
         var mode = devMode ?? WithPrinter(printer, handle => Defaults(handle, printer));
-        BitConverter.TryWriteBytes(mode.AsSpan(FieldsOffset), BitConverter.ToInt32(mode, FieldsOffset) | DM_DUPLEX);
+        var (sheetWidth, sheetHeight) = pdf.PageSize(0);
+        BitConverter.TryWriteBytes(mode.AsSpan(FieldsOffset), BitConverter.ToInt32(mode, FieldsOffset) | DM_ORIENTATION | DM_DUPLEX);
+        BitConverter.TryWriteBytes(mode.AsSpan(OrientationOffset),
+            (short)(sheetWidth > sheetHeight ? DMORIENT_LANDSCAPE : DMORIENT_PORTRAIT));
         BitConverter.TryWriteBytes(mode.AsSpan(DuplexOffset), duplex);
         var dc = CreateDCW("WINSPOOL", printer, null, mode);
         if (dc == 0) throw new Win32Exception();
