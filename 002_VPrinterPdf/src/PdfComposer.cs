@@ -176,8 +176,7 @@ public static class PdfComposer
                 copy.Width = XUnitPt.FromPoint(pw);
                 copy.Height = XUnitPt.FromPoint(ph);
                 using var gx = XGraphics.FromPdfPage(copy);
-                s.Form.PageIndex = p.Page;
-                gx.DrawImage(s.Form, 0, 0, pw, ph);
+                DrawUpright(gx, s, p.Page, 0, 0, pw, ph);
                 if (fx.Stationery is { } st)
                     StationeryPainter.Draw(gx, pw, ph, st, i, pages.Count, now);
                 AnnotationPainter.Draw(gx, pw, ph, memos);
@@ -295,8 +294,7 @@ public static class PdfComposer
                 var s = sources.Get(p.Job);
                 var (pw, ph) = PageSize(s.Document.Pages[p.Page]);
                 var cell = NupLayout.Fit(layout.Cells[c], pw, ph);
-                s.Form.PageIndex = p.Page;
-                gx.DrawImage(s.Form, cell.X, cell.Y, cell.Width, cell.Height);
+                DrawUpright(gx, s, p.Page, cell.X, cell.Y, cell.Width, cell.Height);
                 if (nup.DrawBorders)
                     gx.DrawRectangle(border, cell.X, cell.Y, cell.Width, cell.Height);
             }
@@ -317,6 +315,20 @@ public static class PdfComposer
         // A rotation of 90 or 270 swaps width and height; for example a 595×842 page with Rotate
         // 90 returns (842, 595).
         return page.Rotate % 180 == 0 ? (w, h) : (h, w);
+    }
+
+    /// <summary>
+    /// 元ページをフォームとして、表示上の向きで枠 (x, y, w, h) に描く。
+    /// </summary>
+    private static void DrawUpright(XGraphics gx, Source s, int page, double x, double y, double w, double h)
+    {
+        s.Form.PageIndex = page;
+        // The form has the page's unrotated size and applies its /Rotate itself, so a page turned by
+        // 90 or 270 is drawn into the unrotated box, placed so that the turn lands it on (x, y, w, h).
+        if (s.Document.Pages[page].Rotate % 180 == 0)
+            gx.DrawImage(s.Form, x, y, w, h);
+        else
+            gx.DrawImage(s.Form, x, y + h - w, h, w);
     }
 
     /// <summary>

@@ -40,6 +40,15 @@ public class PdfLibraryTests
     }
 
     [Fact]
+    public void ARotatedPageIsDrawnIntoItsCell()
+    {
+        // A page turned by /Rotate 90 is landscape: 2-up stacks it in the upper half of a portrait sheet.
+        using var pdf = Compose(Make("rotated", 1, rotate: 90), new EditList { Nup = new NupSettings { PagesPerSheet = 2 } });
+        var (w, h) = pdf.PageSize(0);
+        Assert.Contains("Page 1", pdf.GetText(0, 0, 0, w, h / 2));
+    }
+
+    [Fact]
     public void PagesAreChosenAndOrderedAcrossJobs()
     {
         var edits = new EditList { Pages = [new(null, 4), new("other", 1), new("gone", 0), new(null, 0)] };

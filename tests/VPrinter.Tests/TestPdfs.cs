@@ -14,9 +14,9 @@ internal static class TestPdfs
 
     /// <summary>
     /// A4 pages with "Page N" at the top, a red square at (100, 300)–(300, 500) pt and, where asked,
-    /// a blue image at (100, 600)–(300, 800) pt.
+    /// a blue image at (100, 600)–(300, 800) pt; each page turned by <paramref name="rotate"/> (/Rotate).
     /// </summary>
-    public static string Make(string name, int pages, bool image = false)
+    public static string Make(string name, int pages, bool image = false, int rotate = 0)
     {
         var path = Path.Combine(Dir, name + ".pdf");
         using var doc = new PdfDocument();
@@ -32,6 +32,7 @@ internal static class TestPdfs
             if (image)
                 using (var img = XImage.FromStream(new MemoryStream(Bmp(8, 8, 0xFF, 0, 0))))
                     gx.DrawImage(img, 100, 600, 200, 200);
+            page.Rotate = rotate;
         }
         doc.Save(path);
         return path;
