@@ -18,7 +18,8 @@ public partial class FontPickerWindow
     private readonly bool _allowAutoSize;
     /// <summary>
     /// Stays true until the family list is filled, so selection events raised while the constructor
-    /// sets up the controls do not call Read() on a half-built dialog.
+    /// sets up the controls do not call Read() on a half-built dialog, and an OK pressed before then
+    /// keeps the requested family instead of the lone default entry.
     /// </summary>
     private bool _loading = true;
 
@@ -93,7 +94,8 @@ public partial class FontPickerWindow
 
     private void Read()
     {
-        SelectedFamily = FamilyList.SelectedItem as string is { } f && f != DefaultFamily ? f : null;
+        if (!_loading)
+            SelectedFamily = FamilyList.SelectedItem as string is { } f && f != DefaultFamily ? f : null;
         Bold = StyleList.SelectedIndex >= 2;
         Italic = StyleList.SelectedIndex is 1 or 3;
 
