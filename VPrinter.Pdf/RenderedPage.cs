@@ -2,12 +2,12 @@ using System.Buffers.Binary;
 
 namespace VPrinter.Pdf;
 
-/// <summary>一枚渲染完成的 PDF 页:平坦的 32bpp BGRx 像素 + 尺寸。</summary>
+/// <summary>描画した PDF ページ 1 枚。平坦な 32bpp BGRx の画素と大きさ。</summary>
 public sealed record RenderedPage(int Width, int Height, int Stride, byte[] Pixels)
 {
     /// <summary>
-    /// 转成自底向上的 24-bit BI_RGB DIB(<c>BITMAPINFOHEADER</c> + 像素数据);
-    /// 每行按 4 字节对齐补齐,每个像素取源数据的前三个字节(BGR)。
+    /// 下から上へ並べた 24 ビット BI_RGB の DIB（<c>BITMAPINFOHEADER</c> と画素データ）に変換する。
+    /// 各行は 4 バイト境界まで埋め、各画素は元データの先頭 3 バイト（BGR）を取る。
     /// </summary>
     public byte[] ToDib24()
     {
@@ -26,7 +26,7 @@ public sealed record RenderedPage(int Width, int Height, int Stride, byte[] Pixe
         BinaryPrimitives.WriteInt32LittleEndian(span[8..], Height);
         BinaryPrimitives.WriteInt16LittleEndian(span[12..], 1);   // biPlanes
         BinaryPrimitives.WriteInt16LittleEndian(span[14..], 24);  // biBitCount
-        // biCompression(16..20)= BI_RGB(0),与现有零初始化字节一致
+        // biCompression (16..20) is BI_RGB (0), which the zero-initialised bytes already hold.
         BinaryPrimitives.WriteInt32LittleEndian(span[20..], rowBytes * Height);
         // Resolution is in pixels per metre, so 300 / 0.0254 ≈ 11811.
         BinaryPrimitives.WriteInt32LittleEndian(span[24..], 11811); // ≈300 DPI
@@ -35,7 +35,7 @@ public sealed record RenderedPage(int Width, int Height, int Stride, byte[] Pixe
         for (int y = 0; y < Height; y++)
         {
             int srcRow = y * Stride;
-            int dstRow = headerSize + (Height - 1 - y) * rowBytes;  // 自底向上
+            int dstRow = headerSize + (Height - 1 - y) * rowBytes;  // bottom-up
             for (int x = 0; x < Width; x++)
             {
                 dib[dstRow + x * 3 + 0] = Pixels[srcRow + x * 4 + 0];
