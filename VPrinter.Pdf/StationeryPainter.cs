@@ -122,7 +122,7 @@ public static partial class StationeryPainter
         }
         // 8 mm is about 22.68 pt, the margin on the left, on the right, and above or below the
         // line.
-        var edge = EdgeMm / 25.4 * 72;
+        var edge = EdgeMm * NupLayout.PointsPerMm;
         var lineHeight = fontSize * 1.4;
         var top = def.Placement == StationeryPlacement.Header ? edge : height - edge - lineHeight;
         var area = new XRect(edge, top, Math.Max(1, width - 2 * edge), lineHeight);

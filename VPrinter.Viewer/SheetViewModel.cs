@@ -4,6 +4,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using VPrinter.Core;
+using VPrinter.Pdf;
 
 namespace VPrinter.Viewer;
 
@@ -113,7 +114,7 @@ public sealed partial class SheetViewModel : ObservableObject
         BindingStrip = strip;
 
         // Three marks at 12/50/88 % along the edge, 3 mm radius, capped by the strip depth.
-        double d = Math.Min(8.503937007874017 * s, depth * 0.4);
+        double d = Math.Min(3 * NupLayout.PointsPerMm * s, depth * 0.4);
         var holes = new GeometryGroup();
         foreach (double t in new[] { 0.12, 0.50, 0.88 })
         {
