@@ -154,7 +154,7 @@ public static class FontCatalog
         // English typographic family name lands in slot 2, and the first non-null slot becomes the
         // canonical name.
         var ranked = new string?[4];                 // ja: typographic, family; en: typographic, family/other
-        string? full = null;
+        string? style = null;
         for (var r = 0; r < count; r++)
         {
             var o = 6 + 12 * r;
@@ -176,7 +176,7 @@ public static class FontCatalog
             if (name.Length == 0) continue;
             // A typographic subfamily (17) always replaces a plain one (2); among plain ones the
             // first seen is kept.
-            if (id is 2 or 17) { if (id == 17 || full is null) full = name; continue; }
+            if (id is 2 or 17) { if (id == 17 || style is null) style = name; continue; }
             names.Add(name);
             var japanese = platform == 3 && lang == 0x0411;
             var k = (japanese ? 0 : 2) + (id == 16 ? 0 : 1);
@@ -189,7 +189,7 @@ public static class FontCatalog
         // A name starting with '@' marks a vertical-writing face, which is left out of the
         // catalog.
         if (canonical is null || canonical.StartsWith('@')) return null;   // no name / vertical face
-        return (new FontFace(path, index, weight, italic, full ?? ""), names, canonical);
+        return (new FontFace(path, index, weight, italic, style ?? ""), names, canonical);
     }
 
     private static byte[] ReadAt(FileStream fs, long offset, int count)

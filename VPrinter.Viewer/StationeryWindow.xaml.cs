@@ -80,9 +80,9 @@ public partial class StationeryWindow : Window
     private void Insert_Click(object sender, RoutedEventArgs e)
     {
         var menu = new ContextMenu { PlacementTarget = InsertButton, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
-        foreach (var (jp, tag) in StationeryPainter.Tags)
+        foreach (var (label, tag) in StationeryPainter.Tags)
         {
-            var mi = new MenuItem { Header = $"{jp}  {tag}" };
+            var mi = new MenuItem { Header = $"{label}  {tag}" };
             mi.Click += (_, _) => InsertTag(tag);
             menu.Items.Add(mi);
         }

@@ -66,11 +66,10 @@ public static partial class UpdateInstaller {
     /// <summary>ダウンロード済みの MSI 管理者インストールを開始する。</summary>
     public static void StartInstall(string msiPath, Version version) {
         var viewer = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "VPrinter.Viewer.exe");
-        var application = AppContext.BaseDirectory;
         // The trailing backslash is trimmed because a backslash right before the closing quote
         // would escape that quote on the msiexec command line.
-        var arguments = $"/i \"{msiPath}\" /passive /norestart INSTALLFOLDER=\"{application.TrimEnd('\\')}\" /l*v \"{LogFile}\"";
-        var moved = $$"""
+        var arguments = $"/i \"{msiPath}\" /passive /norestart INSTALLFOLDER=\"{AppContext.BaseDirectory.TrimEnd('\\')}\" /l*v \"{LogFile}\"";
+        var script = $$"""
         $ErrorActionPreference = 'Stop'
         Wait-Process -Id {{Environment.ProcessId}} -Timeout 60 -ErrorAction SilentlyContinue
         try {
@@ -88,7 +87,7 @@ public static partial class UpdateInstaller {
         TryDelete(ResultFile);
         // -EncodedCommand expects Base64 of UTF-16LE text. This avoids escaping the whole script
         // for the command line.
-        var encoded = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(moved));
+        var encoded = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(script));
         var powershell = Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe");
         try {
             Process.Start(new ProcessStartInfo(powershell,
