@@ -142,7 +142,7 @@ public static class PdfComposer
         // all ignored on this path.
         if (edits.Nup.Bypass)
             return ComposeBypass(sourcePdfPath, output, title);
-        var fx = edits.Effects ?? Core.OutputEffects.None;
+        var fx = edits.Effects ?? OutputEffects.None;
         var now = DateTime.Now;
         using var sources = new SourceSet(sourcePdfPath, resolveJobPdf, fx.HideImages);
         var src = sources.Get(null);

@@ -40,7 +40,7 @@ public sealed partial class AnnotationViewModel : ObservableObject
     public bool ShowPlainText => Kind == AnnotationKind.Text && !IsEditing;
 
     public bool ShowFrame => IsSelected && !IsArrow; // 矢印は両端のハンドルで選択表示を兼ねる
-    public System.Windows.TextWrapping Wrapping => IsNote ? TextWrapping.Wrap : TextWrapping.NoWrap;
+    public TextWrapping Wrapping => IsNote ? TextWrapping.Wrap : TextWrapping.NoWrap;
 
     public Brush Fill => Kind switch
     {

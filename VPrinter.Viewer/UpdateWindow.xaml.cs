@@ -14,8 +14,7 @@ public partial class UpdateWindow : Window {
         InitializeComponent();
         _vm = vm;
         _update = update;
-        var version = UpdateVersion.Format(update.Version);
-        HeadlineText.Text = "新しいバージョン " + version + " があります";
+        HeadlineText.Text = "新しいバージョン " + UpdateVersion.Format(update.Version) + " があります";
         VersionText.Text = "いまのバージョン: " + UpdateVersion.Format(UpdateInstaller.CurrentVersion)
             + (update.ReleaseDate is { } d ? $"　公開日: {d:yyyy/MM/dd}" : "");
         NotesText.Text = update.Notes ?? "（更新内容の説明はありません）";

@@ -4,13 +4,13 @@ using VPrinter.Core;
 
 namespace VPrinter.Viewer;
 
-// Remembered settings (remember-last):
+// Remembered settings:
 public sealed record ViewerSettings
 {
     public string? LastPrinter { get; init; }
-    public bool LastPrinterChosen { get; init; } // remember-last: the last choice was explicit, not a default
+    public bool LastPrinterChosen { get; init; } // the last choice was explicit, not a default
 
-    // Remembered print options (remember-last); nulls = defaults.
+    // Remembered print options; nulls = defaults.
     public string? Duplex { get; init; }
     public bool? CloseAfterPrint { get; init; }
 
