@@ -8,10 +8,10 @@ namespace VPrinter.Pdf;
 /// </summary>
 public static class AnnotationPainter
 {
-    private const double StrokeWidth = 1.5;
-    private const double ArrowHeadLength = 10;
-    private const double NoteMargin = 3;
-    private const double LineSpacing = 1.25;
+    public const double StrokeWidth = 1.5;
+    public const double ArrowHeadLength = 10;
+    public const double NoteMargin = 3;
+    public const double LineSpacing = 1.25;
 
     private static readonly XBrush HighlightBrush = new XSolidBrush(XColor.FromArgb(110, 255, 255, 0));
     private static readonly XBrush NoteBrush = new XSolidBrush(XColor.FromArgb(255, 255, 136));

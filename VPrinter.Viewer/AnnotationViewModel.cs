@@ -98,16 +98,16 @@ public sealed partial class AnnotationViewModel : ObservableObject
         HandleY = y2 - Top;
 
         double scale = Scale;
-        StrokeThickness = 1.5 * scale;
+        StrokeThickness = AnnotationPainter.StrokeWidth * scale;
         // 装飾なしの文字はフォントサイズを注釈とシートの高さから求める。
         double effFont = Kind == AnnotationKind.Text
             ? AnnotationPainter.TextFontSize(m, Sheet.HeightPt) : m.FontSize;
         // Clamped to at least 1 px so a zero or tiny font size still yields a usable text size.
         FontSizePx = Math.Max(1, effFont * scale);
-        LineHeightPx = FontSizePx * 1.25;
-        TextMargin = IsNote ? new Thickness(3 * scale) : new Thickness(0);
+        LineHeightPx = FontSizePx * AnnotationPainter.LineSpacing;
+        TextMargin = IsNote ? new Thickness(AnnotationPainter.NoteMargin * scale) : new Thickness(0);
         // Arrow points are made relative to Left/Top because the geometry is drawn inside the box.
-        ArrowGeometry = IsArrow ? BuildArrow(x1 - Left, y1 - Top, x2 - Left, y2 - Top, headLength: 10 * scale) : null;
+        ArrowGeometry = IsArrow ? BuildArrow(x1 - Left, y1 - Top, x2 - Left, y2 - Top, headLength: AnnotationPainter.ArrowHeadLength * scale) : null;
     }
 
     private static Geometry? BuildArrow(double x1, double y1, double x2, double y2, double headLength)
